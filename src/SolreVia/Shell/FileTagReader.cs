@@ -75,7 +75,7 @@ namespace SolreVia.Shell
 			{
 				if(_shell != null)
 				{
-					Marshal.FinalReleaseComObject(_shell);
+					if (Marshal.IsComObject(_shell)) Marshal.FinalReleaseComObject(_shell);
 					_shell = null!;
 				}
 			}
@@ -85,7 +85,7 @@ namespace SolreVia.Shell
 			{
 				if (_folder != null)
 				{
-					Marshal.FinalReleaseComObject(_folder);
+					if (Marshal.IsComObject(_folder)) Marshal.FinalReleaseComObject(_folder);
 					_folder = null!;
 				}
 			}
@@ -171,7 +171,7 @@ namespace SolreVia.Shell
                         {
                             if (_folder != null)
                             {
-                                Marshal.ReleaseComObject(_folder);
+                                if (Marshal.IsComObject(_folder)) Marshal.ReleaseComObject(_folder);
                                 _folder = null!;
                             }
 
@@ -300,7 +300,7 @@ namespace SolreVia.Shell
 				try {
 					if (_folder != null)
 					{
-						Marshal.ReleaseComObject(_folder);
+						if (Marshal.IsComObject(_folder)) Marshal.ReleaseComObject(_folder);
 						_folder = null!;
 					}
 				}
@@ -315,7 +315,7 @@ namespace SolreVia.Shell
 				{
 					if (_shell != null)
 					{
-						Marshal.ReleaseComObject(_shell);
+						if (Marshal.IsComObject(_shell)) Marshal.ReleaseComObject(_shell);
 						_shell = null!;
 					}
 				}
