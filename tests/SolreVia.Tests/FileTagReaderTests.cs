@@ -137,7 +137,7 @@ namespace SolreVia.Tests
 		public void ServiceReadsFilesInTurnUntilStopped()
 		{
 			string one = TaggedPhoto("a");
-			string two = Photo("b", "two.jpg", new[] { "Sea" }, null, null);
+			string two = Photo("b", "two.jpg", new[] { "Sea" });
 			string untagged = Photo("b", "untagged.jpg");
 			var service = new FileTagReaderService { Logger = _logger };
 
