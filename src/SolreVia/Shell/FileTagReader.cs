@@ -112,8 +112,8 @@ namespace SolreVia.Shell
 
 				t.Start();
 
-				// Join returns false on timeout; the worker may still hold the shell objects at
-				// that point, which is why the caller cleans up after a false result.
+				// Join returns false on timeout; the worker may still be running at that point,
+				// which is why the caller takes none of its objects or results after a false result.
 				if (t.Join(timeout))
                 {
 					return true;
@@ -149,6 +149,15 @@ namespace SolreVia.Shell
 
 			bool bException = false;
 
+			// The worker keeps its shell objects and results in these locals; they reach the fields
+			// only when it ends in time, as Abort cannot stop a worker inside a COM call, nor any
+			// worker on .NET Core.
+			Shell32.Shell shell = _shell;
+			Shell32.Folder folder = _folder;
+			var resultTags = new List<string>();
+			string resultComments = string.Empty, resultRatingString = string.Empty;
+			int resultRatingNum = 0;
+			bool resultHasData = false;
 
             try
             {
@@ -157,9 +166,9 @@ namespace SolreVia.Shell
                     try
                     {
                         // we need to create a Shell object only once
-                        if (_shell == null)
+                        if (shell == null)
                         {
-                            _shell = new Shell32.Shell();
+                            shell = new Shell32.Shell();
                         }
 
                         // Only the directory is opened as a shell namespace; the file itself is
@@ -167,19 +176,19 @@ namespace SolreVia.Shell
                         string directory = Path.GetDirectoryName(path)!;
 
                         // we now create a Folder object if it null
-                        if (_folder == null || string.Compare(_previousFolder, directory, StringComparison.CurrentCulture) != 0)
+                        if (folder == null || string.Compare(_previousFolder, directory, StringComparison.CurrentCulture) != 0)
                         {
-                            if (_folder != null)
+                            if (folder != null)
                             {
-                                if (Marshal.IsComObject(_folder)) Marshal.ReleaseComObject(_folder);
-                                _folder = null!;
+                                if (Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
+                                folder = null!;
                             }
 
-                            _folder = _shell.NameSpace(directory);
+                            folder = shell.NameSpace(directory);
 
                             // NameSpace gives null when the directory cannot be opened; every
                             // shell object is released and the read ends with no data.
-                            if (_folder == null)
+                            if (folder == null)
                             {
                                 FinalCleanup();
                                 return;
@@ -189,7 +198,7 @@ namespace SolreVia.Shell
                         }
                         
 
-                        fileItem = (Shell32.FolderItem2)_folder.ParseName(Path.GetFileName(path));
+                        fileItem = (Shell32.FolderItem2)folder.ParseName(Path.GetFileName(path));
 
                         if (fileItem == null)
                         {
@@ -216,14 +225,14 @@ namespace SolreVia.Shell
                                         // as the one in "a||b" are dropped and each part is
                                         // trimmed.
                                         foreach (var keywordPart in keyword.Split(_hierarchicalKeywordSeparators, StringSplitOptions.RemoveEmptyEntries)) {
-                                            _tags.Add(keywordPart.Trim());
-                                            _hasData = true;
+                                            resultTags.Add(keywordPart.Trim());
+                                            resultHasData = true;
                                         }
                                     }
                                     else
                                     {
-                                        _tags.Add(keyword.Trim());
-                                        _hasData = true;
+                                        resultTags.Add(keyword.Trim());
+                                        resultHasData = true;
                                     }
                                 }
                             }
@@ -238,11 +247,11 @@ namespace SolreVia.Shell
 
                             if (ratingNum != null)
                             {
-                                _ratingNum = (int)ratingNum;
-                                _ratingString = _folder.GetDetailsOf(fileItem, (int)FileTagCodes.Rating);
+                                resultRatingNum = (int)ratingNum;
+                                resultRatingString = folder.GetDetailsOf(fileItem, (int)FileTagCodes.Rating);
 
-                                _tags.Add(_ratingString);
-                                _hasData = true;
+                                resultTags.Add(resultRatingString);
+                                resultHasData = true;
                             }
                         }
 
@@ -252,8 +261,8 @@ namespace SolreVia.Shell
 
                             if (comments != null)
                             {
-                                _comments = comments;
-                                _hasData = true;
+                                resultComments = comments;
+                                resultHasData = true;
                             }
                         }
                     }
@@ -276,11 +285,25 @@ namespace SolreVia.Shell
                         Logger?.WriteLine("Exception in FileTagReader: " + ex.Message);
                         Logger?.WriteLine(ex);
                     }
+                    finally
+                    {
+                        if (fileItem != null && Marshal.IsComObject(fileItem)) Marshal.ReleaseComObject(fileItem);
+                    }
                 }, this.MaxWaitTime))
                 {
                     // Apparently we have to do manual cleanup if the thread has timed out
                     FinalCleanup();
                     Logger?.WriteLine("Reading tags for " + Path.GetExtension(path) + " timed out.");
+                }
+                else
+                {
+                    _shell = shell;
+                    _folder = folder;
+                    _tags.AddRange(resultTags);
+                    _comments = resultComments;
+                    _ratingNum = resultRatingNum;
+                    _ratingString = resultRatingString;
+                    _hasData = resultHasData;
                 }
             }
 			catch (COMException cex)

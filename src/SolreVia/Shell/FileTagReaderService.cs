@@ -173,15 +173,17 @@ namespace SolreVia.Shell
 
                 while (true)
                 {
+                    // Outside the try, so that stopping does not run its finally: StopService is
+                    // released only by the signal after the reader has been disposed.
+                    me._newDataEvent.WaitOne();
+
+                    if (me._shouldStop)
+                    {
+                        break;
+                    }
+
                     try
                     {
-                        me._newDataEvent.WaitOne();
-
-                        if (me._shouldStop)
-                        {
-                            break;
-                        }
-
                         reader.ReadFileTags(me._filePath);
 
                         if (reader.HasData)
