@@ -186,11 +186,10 @@ namespace SolreVia.Shell
 
                             folder = shell.NameSpace(directory);
 
-                            // NameSpace gives null when the directory cannot be opened; every
-                            // shell object is released and the read ends with no data.
+                            // NameSpace gives null when the directory cannot be opened; the read
+                            // ends with no data and the caller's finally releases the shell.
                             if (folder == null)
                             {
-                                FinalCleanup();
                                 return;
                             }
 
